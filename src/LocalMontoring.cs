@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Timers;
 using System.IO;
+using System.Net;
+using System.Resources;
 using System.Xml;
 
 namespace DorbeDex
@@ -706,6 +708,171 @@ namespace DorbeDex
         public void Dispose()
         {
             SaveSettings(_strPreferencesPath);
+        }
+    }
+
+    /// <summary>
+    /// Singleton class checking the site from this computer. Also fires the ResultUpdate event.
+    /// </summary>
+    public class LocalMonitoring : IDisposable, ITimedMonitor
+    {
+        public event EventHandler ResultUpdate;
+
+        private static LocalMonitoring _instance;
+        private static int[] _checkFrequencySeconds = { 30, 60, 300, 900, 3600 };
+
+        private bool _bStarted;
+        private System.Timers.Timer _timer;
+
+        private MonitorResult _lastResult;
+
+        /// <summary>
+        /// Gets the single class instance.
+        /// </summary>
+        public static LocalMonitoring Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    _instance = new LocalMonitoring();
+                }
+                return _instance;
+            }
+        }
+
+        /// <summary>
+        /// The result of the most recent site check.
+        /// </summary>
+        public MonitorResult LastResult
+        {
+            get { return _lastResult; }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the application is monitoring a site.
+        /// </summary>
+        public bool Started
+        {
+            get { return _bStarted; }
+            set
+            {
+                _bStarted = value;
+
+                // If we've started, then perform a check
+                if (_bStarted)
+                {
+                    GlobalState.Instance.State = ProbeState.Local;
+                    _timer_Elapsed(this, null);
+                }
+            }
+        }
+
+        private LocalMonitoring()
+        {
+            _timer = new System.Timers.Timer();
+            UserSettings_Changed(this, null);
+            _timer.Enabled = true;
+            _timer.Elapsed += new ElapsedEventHandler(_timer_Elapsed);
+
+            UserSettings.Instance.SettingsChange += new EventHandler(UserSettings_Changed);
+        }
+
+        void _timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (_bStarted)
+            {
+                _lastResult = CheckURL(UserSettings.Instance.Url);
+                LocalLog.Instance.AddEntry(UserSettings.Instance.Url, _lastResult.Success, _lastResult.ResultString);
+                OnResultUpdate();
+            }
+        }
+
+        private MonitorResult CheckURL(string strURL)
+        {
+            MonitorResult lastResult = new MonitorResult();
+
+            try
+            {
+                // Answers other than 2xx (after redirects) throw a WebException
+                WebRequest.Create(strURL).GetResponse().Close();
+                lastResult.Success = true;
+                lastResult.ResultString = TextResources.GetString("Okay");
+                GlobalState.Instance.ConsecutiveErrors = 0;
+            }
+            catch (Exception exc)
+            {
+                lastResult.ResultString = exc.Message;
+                GlobalState.Instance.ConsecutiveErrors++;
+            }
+
+            return lastResult;
+        }
+
+        private void OnResultUpdate()
+        {
+            if (ResultUpdate != null)
+            {
+                ResultUpdate(this, new EventArgs());
+            }
+        }
+
+        private void UserSettings_Changed(object sender, EventArgs e)
+        {
+            // The check frequency is an index into UserSettings.CheckFrequencyOptions
+            _timer.Interval = _checkFrequencySeconds[UserSettings.Instance.CheckFrequency] * 1000;
+        }
+
+        /// <summary>
+        /// Stops and releases the local checking timer.
+        /// </summary>
+        public void Dispose()
+        {
+            if (_timer != null)
+            {
+                UserSettings.Instance.SettingsChange -= new EventHandler(UserSettings_Changed);
+                _timer.Elapsed -= new ElapsedEventHandler(_timer_Elapsed);
+                _timer.Enabled = false;
+                _timer.Dispose();
+                _timer = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A single check of the site, as kept in the <see cref="LocalLog"/>.
+    /// </summary>
+    public class LogEntry
+    {
+        public LogEntry(string strUrl, bool bSuccess, string strLogString)
+            : this(DateTime.Now, strUrl, bSuccess, strLogString)
+        {
+        }
+
+        public LogEntry(DateTime time, string strUrl, bool bSuccess, string strLogString)
+        {
+            Time = time;
+            Url = strUrl;
+            Success = bSuccess;
+            LogString = strLogString;
+        }
+
+        public DateTime Time { get; private set; }
+        public string Url { get; private set; }
+        public bool Success { get; private set; }
+        public string LogString { get; private set; }
+    }
+
+    /// <summary>
+    /// Gives the application's texts from TextResources.resx.
+    /// </summary>
+    public static class TextResources
+    {
+        private static ResourceManager _resources = new ResourceManager("DorbeDex.TextResources", typeof(TextResources).Assembly);
+
+        public static string GetString(string strName)
+        {
+            return _resources.GetString(strName);
         }
     }
 }

@@ -65,6 +65,15 @@ namespace DorbeDex
     }
 
     /// <summary>
+    /// The monitoring modes: checking the site from this computer, or through GalviLio's worldwide probes.
+    /// </summary>
+    public enum ProbeState
+    {
+        Local,
+        WorldWide
+    }
+
+    /// <summary>
     /// Maintains the state of the applcation during runtime.
     /// </summary>
     public class GlobalState

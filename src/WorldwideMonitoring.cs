@@ -4,6 +4,8 @@ using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Timers;
 using System.Security.Cryptography.X509Certificates;
 using System.Media;
@@ -344,6 +346,91 @@ namespace DorbeDex
                 _timer.Enabled = false;
                 _timer.Dispose();
                 _timer = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The result of one site check, by either monitor.
+    /// </summary>
+    public class MonitorResult
+    {
+        public bool Success { get; set; }
+        public string ResultString { get; set; } = string.Empty;
+        public int RuleErrors { get; set; }
+        public string WMErrorUrl { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// A monitor that checks the site on a timer and reports each result (used by <see cref="MainForm"/>).
+    /// </summary>
+    public interface ITimedMonitor
+    {
+        event EventHandler ResultUpdate;
+        MonitorResult LastResult { get; }
+        bool Started { get; set; }
+    }
+
+    /// <summary>
+    /// Tells whether this computer is connected to a network.
+    /// </summary>
+    public static class InternetConnection
+    {
+        public static bool Connected
+        {
+            get { return NetworkInterface.GetIsNetworkAvailable(); }
+        }
+    }
+
+    /// <summary>
+    /// Reads the answers of the GalviLio web API.
+    /// </summary>
+    public static class WMAPIWrapper
+    {
+        /// <summary>
+        /// Gets the body of an HTTP GET, or null when the request fails.
+        /// </summary>
+        public static Stream GetWMResponseStream(string strUrl)
+        {
+            try
+            {
+                using (WebResponse response = WebRequest.Create(strUrl).GetResponse())
+                {
+                    MemoryStream stream = new MemoryStream();
+                    response.GetResponseStream().CopyTo(stream);
+                    stream.Position = 0;
+                    return stream;
+                }
+            }
+            catch (Exception exc)
+            {
+                Console.WriteLine("Error requesting {0}: {1}", strUrl, exc.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Gets the body of an HTTP GET as XML, or null when the request or the XML fails.
+        /// </summary>
+        public static XmlDocument GetWMResponseXml(string strUrl)
+        {
+            Stream stream = GetWMResponseStream(strUrl);
+            if (stream == null)
+            {
+                return null;
+            }
+
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
+                xmlDoc.Load(stream);
+                return xmlDoc;
+            }
+            catch (XmlException exc)
+            {
+                Console.WriteLine("Error reading {0}: {1}", strUrl, exc.Message);
+                return null;
             }
         }
     }
