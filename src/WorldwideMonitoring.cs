@@ -156,6 +156,7 @@ namespace DorbeDex
                 int iRuleErrors = 0;
                 if (ruleXmlDoc.DocumentElement["result"]["maxrules"] != null)
                 {
+                    int iConsecutiveErrors = 0;
                     XmlNodeList ruleNodes = ruleXmlDoc.DocumentElement.GetElementsByTagName("item");
                     foreach (XmlNode ruleNode in ruleNodes)
                     {
@@ -182,11 +183,12 @@ namespace DorbeDex
                                     lastResult.WMErrorUrl = string.Format("http://www.galvilio.com/status.php?vrule={0}&{1}", ruleNode["name"].InnerText, UserSettings.WMUrlExtension);
                                 }
                             }
-                            GlobalState.Instance.ConsecutiveErrors = Math.Max(GlobalState.Instance.ConsecutiveErrors, iErrors);
+                            iConsecutiveErrors = Math.Max(iConsecutiveErrors, iErrors);
                         }
 
                         iRuleErrors += iErrors;
                     }
+                    GlobalState.Instance.ConsecutiveErrors = iConsecutiveErrors;
                 }
                 else if (ruleXmlDoc.DocumentElement["result"]["errors"] != null)
                 {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using GalviLioApi;
 using Xunit;
 
@@ -94,6 +95,21 @@ namespace DorbeDex.Tests
                 Assert.Equal(new Size(223, 148), graph.Size);
                 // The stand-in draws one bar a rule asked for: red for Shop's errors
                 Assert.Equal(Color.Red.ToArgb(), graph.GetPixel(200, 100).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void ErrorsClearedByTheNextTimedCheckLeaveOnlyAWarning()
+        {
+            using (MainForm form = Host.Start())
+            {
+                SaveWorldwide(form, "secret", "All rules");
+                WriteAccount(0);
+                // What the five-minute timer does
+                typeof(WorldwideMonitoring).GetMethod("_timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(WorldwideMonitoring.Instance, new object[] { null, null });
+                Assert.Equal("Okay", form.labelResult.Text);
+                Assert.Same(SystemIcons.Warning, form.notifyIcon.Icon);
             }
         }
     }
