@@ -62,9 +62,10 @@ namespace GalviLioApi
                 {
                     _pins.TryGetValue(context.Request.QueryString["pin"] ?? string.Empty, out strPin);
                 }
+                bool bLoggedOn = account != null && strPin == strUser;
                 string strName = context.Request.QueryString["name"];
                 List<XmlElement> rules = new List<XmlElement>();
-                if (account != null && strPin == strUser)
+                if (bLoggedOn)
                 {
                     foreach (XmlElement rule in account.GetElementsByTagName("rule"))
                     {
@@ -75,7 +76,7 @@ namespace GalviLioApi
                     }
                 }
 
-                if (strPin != strUser || account == null)
+                if (!bLoggedOn)
                 {
                     body = Encoding.UTF8.GetBytes(Error(2, "Invalid PIN"));
                 }
