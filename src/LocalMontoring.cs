@@ -5,6 +5,7 @@ using System.Timers;
 using System.IO;
 using System.Net;
 using System.Resources;
+using System.Security.Cryptography;
 using System.Xml;
 
 namespace DorbeDex
@@ -624,7 +625,18 @@ namespace DorbeDex
                 if (xmlElem != null) _strEmail = xmlElem.InnerText;
 
                 xmlElem = xmlSettings.DocumentElement["Password"];
-                if (xmlElem != null) _strPassword = xmlElem.InnerText;
+                if (xmlElem != null)
+                {
+                    try
+                    {
+                        _strPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(xmlElem.InnerText), null, DataProtectionScope.CurrentUser));
+                    }
+                    catch
+                    {
+                        // Settings saved before the password was protected hold it as plain text
+                        _strPassword = xmlElem.InnerText;
+                    }
+                }
 
                 xmlElem = xmlSettings.DocumentElement["Period"];
                 if (xmlElem != null) _iPeriod = int.Parse(xmlElem.InnerText);
@@ -676,7 +688,7 @@ namespace DorbeDex
             writer.WriteEndElement();
 
             writer.WriteStartElement("Password");
-            writer.WriteString(_strPassword);
+            writer.WriteString(Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(_strPassword), null, DataProtectionScope.CurrentUser)));
             writer.WriteEndElement();
 
             writer.WriteStartElement("Period");

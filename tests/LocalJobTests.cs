@@ -44,7 +44,7 @@ namespace DorbeDex.Tests
                     form.checkBoxJoinWMGrid.Checked = false;
                     form.checkBoxRunOnStartup.Checked = true;
                     Host.SaveLocal(form, site.Url, 2, 0);
-                    Assert.True(File.Exists(Host.SettingsPath));
+                    Assert.DoesNotContain("secret", File.ReadAllText(Host.SettingsPath));
                     Assert.NotNull(Registry.CurrentUser.OpenSubKey(Host.RunKey).GetValue("GalviLio Site Monitor"));
                     Assert.Same(form.tabPageStatus, form.tabControl.SelectedTab);
 
