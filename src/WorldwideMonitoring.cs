@@ -112,7 +112,14 @@ namespace DorbeDex
             {
                 if (_bStarted && InternetConnection.Connected)
                 {
-                    _lastResult = CheckURL(UserSettings.Instance.Url);
+                    try
+                    {
+                        _lastResult = CheckURL(UserSettings.Instance.Url);
+                    }
+                    finally
+                    {
+                        _bChecking = false;
+                    }
                     OnResultUpdate();
                 }
             }

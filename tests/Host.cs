@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -83,11 +84,13 @@ namespace DorbeDex.Tests
         private HttpListener _listener = new HttpListener();
         public readonly string Url = string.Format("http://127.0.0.1:{0}/", Host.FreePort());
         public int Status = 200;
+        public string Body = string.Empty;
         public int Requests;
 
         public Site()
         {
-            _listener.Prefixes.Add(Url);
+            // A wildcard also takes the requests sent to it as a proxy
+            _listener.Prefixes.Add(Url.Replace("127.0.0.1", "*"));
             _listener.Start();
             _listener.BeginGetContext(Answer, null);
         }
@@ -99,6 +102,8 @@ namespace DorbeDex.Tests
                 HttpListenerContext context = _listener.EndGetContext(result);
                 Interlocked.Increment(ref Requests);
                 context.Response.StatusCode = Status;
+                byte[] body = Encoding.UTF8.GetBytes(Body);
+                context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
                 _listener.BeginGetContext(Answer, null);
             }

@@ -17,13 +17,13 @@ namespace DorbeDex.Tests
         private string _strAccountsPath = Path.GetTempFileName();
         private IWebProxy _proxy = WebRequest.DefaultWebProxy;
         private ApiServer _api;
+        private int _iPort = Host.FreePort();
 
         public WorldwideJobTests()
         {
             WriteAccount(2);
-            int iPort = Host.FreePort();
-            _api = new ApiServer(iPort, _strAccountsPath);
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + iPort);
+            _api = new ApiServer(_iPort, _strAccountsPath);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + _iPort);
             File.Delete(Host.SettingsPath);
         }
 
@@ -65,6 +65,17 @@ namespace DorbeDex.Tests
                 SaveWorldwide(form, "wrong", "All rules");
                 Assert.Equal(TextResources.GetString("LogonFailure"), form.labelResult.Text);
                 Assert.False(form.linkLabelError.Visible);
+
+                // A reply that lacks its code fails that check alone, not the checks after it
+                using (Site site = new Site())
+                {
+                    site.Body = "<response><result>1</result></response>";
+                    WebRequest.DefaultWebProxy = new WebProxy(site.Url);
+                    Assert.Throws<NullReferenceException>(() => SaveWorldwide(form, "secret", "All rules"));
+                }
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + _iPort);
+                SaveWorldwide(form, "secret", "All rules");
+                Assert.Equal("1 errors", form.labelResult.Text);
             }
         }
 
