@@ -144,11 +144,11 @@ namespace DorbeDex
             string strURLToCheck = string.Empty;
             if (UserSettings.Instance.DisplayRules == TextResources.GetString("AllRules"))
             {
-                strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}", UserSettings.Instance.Email, strPIN);
+                strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}", Uri.EscapeDataString(UserSettings.Instance.Email), strPIN);
             }
             else
             {
-                strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}&name={2}", UserSettings.Instance.Email, strPIN, UserSettings.Instance.DisplayRules);
+                strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}&name={2}", Uri.EscapeDataString(UserSettings.Instance.Email), strPIN, Uri.EscapeDataString(UserSettings.Instance.DisplayRules));
             }
 
             XmlDocument ruleXmlDoc = WMAPIWrapper.GetWMResponseXml(strURLToCheck);
@@ -187,7 +187,7 @@ namespace DorbeDex
 
                                 if (lastResult.WMErrorUrl == string.Empty && GlobalState.Instance.ConsecutiveErrors == 0)
                                 {
-                                    lastResult.WMErrorUrl = string.Format("http://www.galvilio.com/status.php?vrule={0}&{1}", ruleNode["name"].InnerText, UserSettings.WMUrlExtension);
+                                    lastResult.WMErrorUrl = string.Format("http://www.galvilio.com/status.php?vrule={0}&{1}", Uri.EscapeDataString(ruleNode["name"].InnerText), UserSettings.WMUrlExtension);
                                 }
                             }
                             iConsecutiveErrors = Math.Max(iConsecutiveErrors, iErrors);
@@ -216,7 +216,7 @@ namespace DorbeDex
                         if (GlobalState.Instance.ConsecutiveErrors == 0)
                         {
                             // Using UserSettings.WMUrlExtension ensures that usage is recorded on GalviLio's end.
-                            lastResult.WMErrorUrl = string.Format("http://www.galvilio.com/status.php?vrule={0}&{1}", UserSettings.Instance.DisplayRules, UserSettings.WMUrlExtension);
+                            lastResult.WMErrorUrl = string.Format("http://www.galvilio.com/status.php?vrule={0}&{1}", Uri.EscapeDataString(UserSettings.Instance.DisplayRules), UserSettings.WMUrlExtension);
                         }
                     }
 
@@ -246,7 +246,7 @@ namespace DorbeDex
 
         private string RetrievePIN(string strEmailAddress, string strPassword)
         {
-            string strUrlToCheck = string.Format("http://galvilio.com/api/1.3/acct_pin.php?user={0}&password={1}", strEmailAddress, strPassword);
+            string strUrlToCheck = string.Format("http://galvilio.com/api/1.3/acct_pin.php?user={0}&password={1}", Uri.EscapeDataString(strEmailAddress), Uri.EscapeDataString(strPassword));
 
             XmlDocument xmlDoc = WMAPIWrapper.GetWMResponseXml(strUrlToCheck);
             if (xmlDoc == null)
@@ -288,12 +288,12 @@ namespace DorbeDex
             if (strRuleName != string.Empty &&
                 strRuleName != TextResources.GetString("AllRules"))
             {
-                strRuleString = string.Format("&name={0}", strRuleName);
+                strRuleString = string.Format("&name={0}", Uri.EscapeDataString(strRuleName));
             }
 
             List<string> strStartEnd = UserSettings.Instance.PeriodStartEnd;
 
-            string strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_graph.php?user={0}&pin={1}&type=avail{2}&start_date={3}&end_date={4}&height=148&width=223&bgcolor=ffffff&dummy={5}", UserSettings.Instance.Email, strPIN, strRuleString, strStartEnd[0], strStartEnd[1], Environment.TickCount);
+            string strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_graph.php?user={0}&pin={1}&type=avail{2}&start_date={3}&end_date={4}&height=148&width=223&bgcolor=ffffff&dummy={5}", Uri.EscapeDataString(UserSettings.Instance.Email), strPIN, strRuleString, strStartEnd[0], strStartEnd[1], Environment.TickCount);
 
             Stream stream = WMAPIWrapper.GetWMResponseStream(strURLToCheck);
 
@@ -326,7 +326,7 @@ namespace DorbeDex
                 return strRules;
             }
 
-            string strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}", UserSettings.Instance.Email, strPIN);
+            string strURLToCheck = string.Format("http://api.galvilio.com/1.3/rule_get.php?user={0}&pin={1}", Uri.EscapeDataString(UserSettings.Instance.Email), strPIN);
 
             // Run the check
             XmlDocument ruleXmlDoc = WMAPIWrapper.GetWMResponseXml(strURLToCheck);
