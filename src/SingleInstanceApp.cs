@@ -33,7 +33,7 @@ namespace DorbeDex
 
             string strExecutingAssemblyPath = Assembly.GetExecutingAssembly().Location.Replace("/", "\\");
             foreach (Process process in processes)
-                if (process.Id != current.Id && strExecutingAssemblyPath == current.MainModule.FileName)
+                if (process.Id != current.Id && strExecutingAssemblyPath == process.MainModule.FileName)
                     return process;
 
             return null;
