@@ -170,7 +170,7 @@ namespace DorbeDex
         /// <param name="strPath">The filepath to save to.</param>
         public void SaveLog(string strPath)
         {
-            XmlTextWriter writer = new XmlTextWriter(UserSettings.LogfilePath, null);
+            XmlTextWriter writer = new XmlTextWriter(strPath, null);
             writer.Formatting = Formatting.Indented;
             writer.WriteStartDocument();
             writer.WriteStartElement("LogEntries");

@@ -230,6 +230,7 @@ namespace DorbeDex
                 graphics.DrawString(string.Format("{0}%", i * 25), font, Brushes.Black, 10, y - 6);
                 graphics.DrawLine(Pens.LightGray, 30, y, 172, y);
             }
+            font.Dispose();
 
             int graphHeight = 100;
             List<float> fUptime = LocalLog.Instance.UptimeLast72Hours(UserSettings.Instance.Url);
