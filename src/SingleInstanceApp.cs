@@ -17,7 +17,7 @@ namespace DorbeDex
         [DllImport("User32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
 
-        private const int WS_SHOWNORMAL = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         /// <summary>
         /// Determines whether a process is already running.
@@ -47,7 +47,7 @@ namespace DorbeDex
         {
             if (instance != null)
             {
-                ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+                ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
                 SetForegroundWindow(instance.MainWindowHandle);
             }
         }
