@@ -109,8 +109,8 @@ namespace DorbeDex
         /// </summary>
         /// <param name="strUrl">The URL that was being monitored.</param>
         /// <param name="bSuccess">Whether the rule check was successful.</param>
-        /// <param name="bLogString">The text output of the check.</param>
-        public void AddEntry(string strUrl, bool bSuccess, string bLogString)
+        /// <param name="strLogString">The text output of the check.</param>
+        public void AddEntry(string strUrl, bool bSuccess, string strLogString)
         {
             // We ignore the case where the URl is a zero length string
             if (strUrl == string.Empty)
@@ -118,7 +118,7 @@ namespace DorbeDex
                 return;
             }
 
-            LogEntry entry = new LogEntry(strUrl, bSuccess, bLogString);
+            LogEntry entry = new LogEntry(strUrl, bSuccess, strLogString);
             _entries.Add(entry);
         }
 
