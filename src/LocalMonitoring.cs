@@ -448,18 +448,17 @@ namespace DorbeDex
             get
             {
                 DateTime start = DateTime.Now, end = DateTime.Now;
-                long ticksPerDay = 864000000000L;
 
                 switch (_iPeriod)
                 {
                     // Last 7 days
                     case 1:
-                        start = new DateTime(DateTime.Now.Ticks - (7 * ticksPerDay));
+                        start = new DateTime(DateTime.Now.Ticks - (7 * TimeSpan.TicksPerDay));
                         break;
 
                     // Last 30 days
                     case 2:
-                        start = new DateTime(DateTime.Now.Ticks - (30 * ticksPerDay));
+                        start = new DateTime(DateTime.Now.Ticks - (30 * TimeSpan.TicksPerDay));
                         break;
 
                     // This month
