@@ -33,7 +33,7 @@ namespace DorbeDex
             // labelVersion
             // 
             this.labelVersion.AutoSize = true;
-            this.labelVersion.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(238)))), ((int)(((byte)(238)))), ((int)(((byte)(238)))));
+            this.labelVersion.BackColor = System.Drawing.Color.FromArgb(238, 238, 238);
             this.labelVersion.Location = new System.Drawing.Point(71, 31);
             this.labelVersion.Name = "labelVersion";
             this.labelVersion.Size = new System.Drawing.Size(40, 13);
@@ -211,10 +211,7 @@ namespace DorbeDex
         {
             if (this.InvokeRequired)
             {
-                UpdateGraphDelegate ug = new UpdateGraphDelegate(UpdateGraph);
-                object[] args = new object[1];
-                args[0] = graphics;
-                this.Invoke(ug, args);
+                this.Invoke(new UpdateGraphDelegate(UpdateGraph), graphics);
                 return;
             }
             
