@@ -73,7 +73,7 @@ namespace DorbeDex
         }
 
         /// <summary>
-        /// Gets    whether the user has logged into his/her userid and password.
+        /// Gets whether the user has logged into his/her userid and password.
         /// </summary>
         public bool LoggedIn
         {
